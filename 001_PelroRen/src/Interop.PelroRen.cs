@@ -429,6 +429,20 @@ namespace PelroRen
 
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime), DispId(3)]
         void Disconnect();
+
+        [DispId(4)]
+        int Connected { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime), DispId(4)] get; }
+
+        [DispId(5)]
+        string PeerName { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime), DispId(5)][return: MarshalAs(UnmanagedType.BStr)] get; }
+
+        [DispId(6)]
+        string PeerAddress { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime), DispId(6)][return: MarshalAs(UnmanagedType.BStr)] get; }
+    }
+
+    [ComImport, Guid("80117291-7B6A-4303-A17E-42F79BCED00D"), CoClass(typeof(TCPConnectionClass))]
+    public interface TCPConnection : IConnection
+    {
     }
 
     [ComImport, Guid("8D2B43C0-7FEC-4C59-8FB4-6FD061044AAD"), TypeLibType((short)4160)]
@@ -442,6 +456,11 @@ namespace PelroRen
 
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime), DispId(3)]
         void StopListening();
+    }
+
+    [ComImport, Guid("8D2B43C0-7FEC-4C59-8FB4-6FD061044AAD"), CoClass(typeof(TCPConnectionFactoryClass))]
+    public interface TCPConnectionFactory : IConnectionFactory, _IConnectionFactoryEvents_Event
+    {
     }
 
     #endregion
@@ -459,6 +478,15 @@ namespace PelroRen
 
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime), DispId(3)]
         public virtual extern void Disconnect();
+
+        [DispId(4)]
+        public virtual extern int Connected { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime), DispId(4)] get; }
+
+        [DispId(5)]
+        public virtual extern string PeerName { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime), DispId(5)][return: MarshalAs(UnmanagedType.BStr)] get; }
+
+        [DispId(6)]
+        public virtual extern string PeerAddress { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime), DispId(6)][return: MarshalAs(UnmanagedType.BStr)] get; }
     }
 
     /// <summary>
@@ -474,6 +502,10 @@ namespace PelroRen
         public virtual extern void Listen([In] int port);
         [DispId(3), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void StopListening();
+
+        public virtual extern event _IConnectionFactoryEvents_NewConnectionEventHandler NewConnection;
+        public virtual extern event _IConnectionFactoryEvents_NewMessageEventHandler NewMessage;
+        public virtual extern event _IConnectionFactoryEvents_ConnectionClosedEventHandler ConnectionClosed;
     }
 
     #endregion
@@ -492,6 +524,18 @@ namespace PelroRen
         void NewMessage([MarshalAs(UnmanagedType.Interface), In] TCPConnection connection);
         [DispId(3), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         void ConnectionClosed([MarshalAs(UnmanagedType.Interface), In] TCPConnection connection);
+    }
+
+    /// <summary>
+    /// The .NET view of the event interface: each event is wired to the native connection point
+    /// through _IConnectionFactoryEvents_EventProvider.
+    /// </summary>
+    [ComEventInterface(typeof(_IConnectionFactoryEvents), typeof(_IConnectionFactoryEvents_EventProvider)), TypeLibType((short)16), ComVisible(false)]
+    public interface _IConnectionFactoryEvents_Event
+    {
+        event _IConnectionFactoryEvents_NewConnectionEventHandler NewConnection;
+        event _IConnectionFactoryEvents_NewMessageEventHandler NewMessage;
+        event _IConnectionFactoryEvents_ConnectionClosedEventHandler ConnectionClosed;
     }
     #endregion
 }

@@ -12,7 +12,6 @@ using System.Xml;
 
 using System.IO;
 
-using SHDict;
 using System.Data;
 
 

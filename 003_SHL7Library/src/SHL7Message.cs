@@ -17,10 +17,8 @@ using System.Net.Security;
 
 using ZALNEZA.TELNORIA.Symphonia;
 using ZALNEZA.TELNORIA.Setting ;
-using ZALNEZA.TELNORIA.IO ;
 using ZALNEZA.TELNORIA.Util;
 using ZALNEZA.TELNORIA.Pipeline;
-using ZALNEZA.TELNORIA.Setting.Plugin;
 using SYMPHONIA3ENGINELib;
 
 namespace SHL7Library

@@ -9,7 +9,7 @@ namespace ZALNEZA.TELNORIA.Pipeline
     /// <summary>
     /// Interface de pipeline
     /// </summary>
-	public class PipeNam : ZALNEZA.TELNORIA.IPipelineElement, ZALNEZA.TELNORIA.Setting.ISetting, ZALNEZA.TELNORIA.Symphonia.ISymphoniaFactory, ZALNEZA.TELNORIA.Util.ITracing
+	public class PipeNam : ZALNEZA.TELNORIA.Pipeline.IPipelineElement, ZALNEZA.TELNORIA.Setting.ISetting, ZALNEZA.TELNORIA.Symphonia.ISymphoniaFactory, ZALNEZA.TELNORIA.Util.ITracing
     {
         const string CE_MAINCONFIG = "Configuration_Principale";
         const string CE_ENABLETRACING = "Active_Trace";

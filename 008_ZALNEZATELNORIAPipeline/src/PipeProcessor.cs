@@ -4,7 +4,6 @@ using System.Diagnostics;
 using SYMPHONIA3ENGINELib;
 using ZALNEZA.TELNORIA;
 using ZALNEZA.TELNORIA.Setting;
-using ZALNEZA.TELNORIA.Source;
 using ZALNEZA.TELNORIA.Util;
 using ZALNEZA.TELNORIA.Symphonia;
 

@@ -320,7 +320,7 @@ namespace SHL7MessageConfirmationMessageManagement
         /// Fetches new confirmations, merges them into the index file, then sends the ticket.
         /// Returns false only when the fetch fails or an exception is thrown.
         /// </summary>
-        public bool downloadSHL7MessageConfirmation(string messageControlID, out MCRootNode messageConfirmationRootNode)
+        public bool downloadSHL7MessageConfirmation(string messageControlID, ref MCRootNode messageConfirmationRootNode)
         {
             if (!String.IsNullOrEmpty(messageControlID))
             {
@@ -742,8 +742,8 @@ namespace SHL7MessageConfirmationMessageManagement
         //mais aussi interface pour le TimerCallBack du SHL7MessageConfirmationMessageManager
         public void DownloadMessageConfirmationEvent(Object source, ElapsedEventArgs e)
         {
-            MCRootNode messageConfirmationNode;
-            downloadSHL7MessageConfirmation(String.Empty, out messageConfirmationNode);            
+            MCRootNode messageConfirmationNode = null;
+            downloadSHL7MessageConfirmation(String.Empty, ref messageConfirmationNode);            
         }
     }
 }

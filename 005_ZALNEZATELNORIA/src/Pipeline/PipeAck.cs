@@ -68,6 +68,7 @@ namespace ZALNEZA.TELNORIA.Pipeline
         public MessageFactory FactoryObject
         {
             get { return m_factory; }
+            set { m_factory = value; }
         }
 
         /// <summary>

@@ -1,10 +1,8 @@
 using System;
 using ZALNEZA.TELNORIA.Setting;
-using ZALNEZA.TELNORIA.Log;
 using ZALNEZA.TELNORIA.Pipeline;
 using System.Xml.Serialization;
 using System.Reflection;
-using ZALNEZA.TELNORIA.Global;
 using Microsoft.Win32;
 
 
@@ -113,7 +111,7 @@ namespace ZALNEZA.TELNORIA.Server
 
         public string getUsername()
         {
-            RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DEV-ID\\TELNORIA\\DBSIMASS");
+            RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\LANRITIA\\TELNORIA\\DBSIMASS");
             // Throws if the registry key is absent; returns null if only the value is missing.
             return (string)key.GetValue("DBSIMASS_UserName");
         }

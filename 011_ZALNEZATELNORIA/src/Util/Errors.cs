@@ -88,7 +88,7 @@ namespace ZALNEZA.TELNORIA.Util
         //Define the error levels
         public enum ErrorLevel
         {
-            errMinorError, errMajorError
+            errMinorError, errMajorError, errError, errDebug, ERROR_LVL_CRITICAL, Low, Medium, Semisevere
         }
 
         private ErrorLevel m_errLevel; //level of error - major or minor
