@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using ZALNEZA.TELNORIA.Setting;
 using ZALNEZA.TELNORIA.Util;
 using System.ServiceProcess;
-using ZALNEZA.TELNORIA.Util.Configuration;
 using ZALNEZA.TELNORIA.Pipeline;
 using SHL7MessageConfirmationMessageManagement;
 using System.Data;

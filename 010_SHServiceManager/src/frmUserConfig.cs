@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using System.Data.OleDb;
 using System.Xml;
-using ZALNEZA.TELNORIA.Crypto;
 
 namespace SHServiceManager
 {
@@ -161,7 +160,23 @@ namespace SHServiceManager
 
 		private string GetConnection()
 		{
-			return "";
+			// A plain prompt stands for the system's data-link dialog, which Mono does not have.
+			Form frmPrompt = new Form();
+			TextBox txtPrompt = new TextBox();
+			Button cmdPrompt = new Button();
+			txtPrompt.SetBounds(8, 16, 408, 20);
+			txtPrompt.Text = txtConnection.Text;
+			cmdPrompt.SetBounds(341, 48, 75, 23);
+			cmdPrompt.Text = "Ok";
+			cmdPrompt.DialogResult = DialogResult.OK;
+			frmPrompt.Text = "Connection à la base de données";
+			frmPrompt.ClientSize = new Size(424, 80);
+			frmPrompt.FormBorderStyle = FormBorderStyle.FixedDialog;
+			frmPrompt.StartPosition = FormStartPosition.CenterParent;
+			frmPrompt.Controls.AddRange(new Control[] { txtPrompt, cmdPrompt });
+			frmPrompt.AcceptButton = cmdPrompt;
+			frmPrompt.ShowDialog(this);
+			return txtPrompt.Text;
 		}
 
 		private void UpdateDatabaseConfig(string strConnection)

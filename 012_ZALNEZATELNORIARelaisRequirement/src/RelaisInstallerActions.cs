@@ -172,7 +172,7 @@ namespace ZALNEZA.TELNORIA.Relais.Requirements
                 Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LANRITIA\TELNORIA\DBSIMASS").SetValue("DBSIMASS_Password", DBSIMASS_Password);
 
                 string CERTIFICAT_Store = webServiceInfo.CERTIFICAT_Store;
-                string CERTIFICAT_Password = CrypthographyHelper.EncryptString(webServiceInfo.CERTIFICAT_Password, "ENCRYPTION_KEY_PLACEHOLDER");
+                string CERTIFICAT_Password = CrypthographyHelper.EncryptString(webServiceInfo.CERTIFICAT_Password, "<certificate-passphrase>");
                 Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LANRITIA\TELNORIA\CERTIFICAT").SetValue("CERTIFICAT_Store", CERTIFICAT_Store);
                 Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LANRITIA\TELNORIA\CERTIFICAT").SetValue("CERTIFICAT_Password", CERTIFICAT_Password);
                 // These version numbers are fixed strings written on every install, whatever the
