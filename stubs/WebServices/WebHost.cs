@@ -18,9 +18,18 @@ namespace TelnoriaStubs
         {
             int port = int.Parse(args.Length > 0 ? args[0] : "8088");
             string root = Path.GetFullPath(args.Length > 1 ? args[1] : ".");
-            WebHost host = (WebHost)ApplicationHost.CreateApplicationHost(typeof(WebHost), "/", root);
             Console.WriteLine("Web service stand-ins on http://localhost:" + port + "/, folder " + root);
-            host.Listen(port);
+            while (true)
+            {
+                try
+                {
+                    ((WebHost)ApplicationHost.CreateApplicationHost(typeof(WebHost), "/", root)).Listen(port);
+                }
+                catch (AppDomainUnloadedException)
+                {
+                    // ASP.NET restarted the application after a change in the folder.
+                }
+            }
         }
 
         public override object InitializeLifetimeService()
@@ -34,6 +43,7 @@ namespace TelnoriaStubs
             listener.Prefixes.Add("http://localhost:" + port + "/");
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
+            AppDomain.CurrentDomain.DomainUnload += delegate { listener.Close(); };
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
