@@ -5,7 +5,8 @@ set -e
 cd "$(dirname "$0")/.."
 dotnet build TELNORIA.sln -nologo -v q
 bash stubs/start.sh
-runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+packages=$(dotnet nuget locals global-packages -l | sed "s/^global-packages: //")
+runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 export PATH="$PWD/stubs/regsvr32:$PATH" MONO_PATH="$PWD/stubs/ServiceProcess/bin" MONO_IOMAP=all
 export MONO_EVENTLOG_TYPE="local:/tmp/telnoria-tests/eventlog"
 xvfb-run -a mono "$runner" bin/TelnoriaTests.dll -noshadow "$@"
