@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -281,8 +282,9 @@ namespace TelnoriaStubs
                 case "STP_MSMQOUTSAVEHL7MESSAGE":
                     Store.Update(store =>
                     {
-                        foreach (DataRow row in store.Tables["Message"].Select("ID = " + Convert.ToInt32(p["@ID"])))
-                            row["MsmqOutDate"] = value("@MsmqOutDate");
+                        foreach (DataRow row in store.Tables["Message"].Rows)
+                            if ((int)row["ID"] == Convert.ToInt32(p["@ID"]))
+                                row["MsmqOutDate"] = value("@MsmqOutDate");
                         return 0;
                     });
                     break;
@@ -302,7 +304,7 @@ namespace TelnoriaStubs
                     Store.Update(store => store.Tables["Banie"].Rows.Add(text("@IPClient"), text("@Message"), DateTime.Now));
                     break;
                 case "STP_IS_BANNED":
-                    bool banned = Store.Update(store => store.Tables["Banie"].Select("IPClient = '" + (text("@IPClient") ?? "").Replace("'", "''") + "'").Length > 0);
+                    bool banned = Store.Update(store => store.Tables["Banie"].Rows.Cast<DataRow>().Any(row => row["IPClient"] as string == text("@IPClient")));
                     t.Byte(0x81); t.UShort(1); t.UInt(0); t.UShort(0x0001); t.Byte(0x68); t.Byte(1); t.BVarChar("");
                     t.Byte(0xD1); t.Byte(1); t.Byte((byte)(banned ? 1 : 0));
                     return Concat(t.ToArray(), Done(0xFF, 0x10, 1), ReturnStatus(0), Done(0xFE, 0, 0));

@@ -93,12 +93,11 @@ namespace SYMPHONIA3ENGINELib
                     segment.Fields.Add(parts[i]);
                 segments.Add(segment);
             }
-            m.m_root.Children.Add(segments[0]);
-            string name = m.Name;
-            string type = segments[0].Fields.Count > 9 ? segments[0].Fields[9].Split(m.m_cs)[0] : "";
-            if (!def.Messages.TryGetValue(name, out m.m_structure) && !def.Messages.TryGetValue(type, out m.m_structure) && !generic)
+            // The structure is the message type and trigger event's (ADTA01), else the type's (ACK).
+            string[] type = segments[0].Fields.Count > 9 ? segments[0].Fields[9].Split(m.m_cs) : new string[] { "" };
+            string name = type[0] + (type.Length > 1 ? type[1] : "");
+            if (!def.Messages.TryGetValue(name, out m.m_structure) && !def.Messages.TryGetValue(type[0], out m.m_structure) && !generic)
                 throw new FormatException("Type de message non défini: " + name);
-            m.m_root.Children.Clear();
 
             int pos = 0;
             if (m.m_structure != null)

@@ -7,6 +7,7 @@ using System;
 using System.Configuration;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Web;
 using System.Web.Services;
 using System.Xml;
@@ -86,8 +87,9 @@ namespace TelnoriaStubs
             DataSet result = Store.Update(store =>
             {
                 DataTable table = NewTable("DateDebut:date", "DateFin:date");
-                foreach (DataRow row in store.Tables["DateExclusion"].Select("UserName = '" + userName.Replace("'", "''") + "'"))
-                    table.Rows.Add(row["DateDebut"], row["DateFin"]);
+                foreach (DataRow row in store.Tables["DateExclusion"].Rows)
+                    if ((string)row["UserName"] == userName)
+                        table.Rows.Add(row["DateDebut"], row["DateFin"]);
                 return table.DataSet;
             });
             return Encode(result);
@@ -99,7 +101,7 @@ namespace TelnoriaStubs
             return Store.Update(store =>
             {
                 DataTable dates = store.Tables["DateExclusion"];
-                foreach (DataRow row in dates.Select("UserName = '" + userName.Replace("'", "''") + "'"))
+                foreach (DataRow row in dates.Rows.Cast<DataRow>().Where(row => (string)row["UserName"] == userName).ToList())
                     dates.Rows.Remove(row);
                 foreach (DataRow row in dateExclusion.Tables[0].Rows)
                     if (row.RowState != DataRowState.Deleted)
