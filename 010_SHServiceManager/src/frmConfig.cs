@@ -334,13 +334,13 @@ namespace SHServiceManager
                         System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-CA");
 
                         PropertyDescriptor descDateDebut = this.BindingContext[messages].GetItemProperties()["DateDebut"];
-                        DataGridColumnStyle colDateDebut = new DataGridTextBoxColumn(descDateDebut, "L");
+                        DataGridColumnStyle colDateDebut = new DataGridTextBoxColumn(descDateDebut, "G");
                         colDateDebut.MappingName = "DateDebut";
                         colDateDebut.HeaderText = "Date/heure de début";
                         colDateDebut.Width = 150;
 
                         PropertyDescriptor descDateFin = this.BindingContext[messages].GetItemProperties()["DateFin"];
-                        DataGridColumnStyle colDateFin = new DataGridTextBoxColumn(descDateFin, "L");
+                        DataGridColumnStyle colDateFin = new DataGridTextBoxColumn(descDateFin, "G");
                         colDateFin.MappingName = "DateFin";
                         colDateFin.HeaderText = "Date/heure de fin";
                         colDateFin.Width = 150;
