@@ -117,7 +117,7 @@ namespace TelnoriaTests
         public static DataTable Store(string table)
         {
             XmlDocument config = new XmlDocument();
-            config.Load(Path.Combine(Environment.GetEnvironmentVariable("TELNORIA_REPOSITORY"), "stubs", "SqlServer", "App.config"));
+            config.Load(Path.Combine(Environment.GetEnvironmentVariable("TELNORIA_REPOSITORY") ?? Path.Combine(Bin, ".."), "stubs", "SqlServer", "App.config"));
             string file = config.SelectSingleNode("//add[@key='StoreFile']/@value").Value;
             for (int attempt = 0; ; attempt++)
             {
