@@ -180,7 +180,11 @@ namespace TelnoriaTests
 
         public static string Dir
         {
-            get { return Installer == null ? null : s_dir; }
+            get
+            {
+                Installation installer = Installer;
+                return s_dir;
+            }
         }
 
         public static Installation Installer
@@ -333,11 +337,6 @@ namespace TelnoriaTests
         public static string MessageText(Form box)
         {
             return Harness.Field<string>(box, "msgbox_text");
-        }
-
-        public static T Control<T>(Form form, string name) where T : Control
-        {
-            return Harness.Field<T>(form, name);
         }
     }
 }

@@ -29,7 +29,6 @@ namespace SYMPHONIA3ENGINELib
     {
         public List<ItemDef> Items = new List<ItemDef>();
         public List<int> Indexes = new List<int>();
-        public bool LastIndexed;
         public FieldDef Field;
         public int Rep;
         public bool RepIndexed;
@@ -115,10 +114,10 @@ namespace SYMPHONIA3ENGINELib
             msh.Name = "MSH";
             msh.Fields.AddRange(new string[] { "MSH", "|", "^~\\&" });
             m.m_root.Children.Add(msh);
-            m.Resolve("MSH/MessageType/MessageType", true, true).SetValue(name.Length > 3 ? name.Substring(0, 3) : name);
+            m.Resolve("MSH/MessageType/MessageType", true).SetValue(name.Length > 3 ? name.Substring(0, 3) : name);
             if (name.Length > 3)
-                m.Resolve("MSH/MessageType/TriggerEvent", true, true).SetValue(name.Substring(3));
-            m.Resolve("MSH/VersionID/VersionID", true, true).SetValue(def.Version);
+                m.Resolve("MSH/MessageType/TriggerEvent", true).SetValue(name.Substring(3));
+            m.Resolve("MSH/VersionID/VersionID", true).SetValue(def.Version);
             return m;
         }
 
@@ -174,7 +173,6 @@ namespace SYMPHONIA3ENGINELib
                     throw new ArgumentException("Element inconnu: " + path);
                 rp.Items.Add(item);
                 rp.Indexes.Add(index);
-                rp.LastIndexed = indexed;
                 if (!item.IsGroup)
                     break;
                 container = item;
@@ -207,7 +205,7 @@ namespace SYMPHONIA3ENGINELib
             return rp;
         }
 
-        public Target Resolve(string path, bool create, bool needData)
+        public Target Resolve(string path, bool create)
         {
             return new Target(this, ResolvePath(path), create);
         }

@@ -97,7 +97,7 @@ namespace SYMPHONIA3ENGINELib
             m_message = message;
             m_path = path;
             if (path != "")
-                m_message.Resolve(path, false, false);
+                m_message.Resolve(path, false);
         }
 
         public MessageElement GetElementAt(string path)
@@ -107,17 +107,17 @@ namespace SYMPHONIA3ENGINELib
 
         public string GetValue()
         {
-            return m_path == "" ? m_message.Encode() : m_message.Resolve(m_path, false, true).GetValue();
+            return m_path == "" ? m_message.Encode() : m_message.Resolve(m_path, false).GetValue();
         }
 
         public void SetValue(string value)
         {
-            m_message.Resolve(m_path, true, true).SetValue(value ?? "");
+            m_message.Resolve(m_path, true).SetValue(value ?? "");
         }
 
         public int GetElementCount()
         {
-            return m_path == "" ? 1 : m_message.Resolve(m_path, false, false).Count();
+            return m_path == "" ? 1 : m_message.Resolve(m_path, false).Count();
         }
 
         public string GetName()
