@@ -171,7 +171,7 @@ namespace TelnoriaTests
     {
         private static string s_dir;
         private static Installation s_installer, s_current;
-        public static readonly string[] Answers = { "http://localhost:8088/Telnoria.asmx", "http://localhost:8088/HL7MessageConfirmation.asmx", Harness.User, "nipigon", null, "certpwd" };
+        public static readonly string[] Answers = { "http://localhost/relais/HL7Message.asmx", "http://localhost:8088/HL7MessageConfirmation.asmx", Harness.User, "nipigon", null, "certpwd" };
 
         public Installation()
         {

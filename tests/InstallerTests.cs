@@ -77,7 +77,8 @@ namespace TelnoriaTests
             Assert.Equal(root + "/pcf\\HL7v231.pcf", Value("config/listener.cfg", "//Configuration_Principale/Fichier_PCF"));
             Assert.Equal(root + "\\SHServer.dll", Value("SHServiceManager.exe.config", "//add[@key='configListenerAssembly']/@value"));
             Assert.Equal(root + "/config\\listener.cfg", Value("SHService.exe.config", "//add[@key='configListenerConfig']/@value"));
-            Assert.Equal(Installation.Answers[1], Value("config/PipeWebService.cfg", "//WebServiceURL"));
+            Assert.Equal(Installation.Answers[0], Value("config/PipeWebService.cfg", "//Configuration_Principale/WebServiceURL"));
+            Assert.Equal(Installation.Answers[1], Value("config/PipeWebService.cfg", "//Configuration_MessageConfirmation/WebServiceURL"));
             Assert.Equal(root + "/ConfirmationViewer\\", Value("config/PipeWebService.cfg", "//Message_Root"));
 
             Assert.Equal(new[] { Harness.User, "nipigon", root + "/certificat.pfx", "certpwd", "7.4.0" },

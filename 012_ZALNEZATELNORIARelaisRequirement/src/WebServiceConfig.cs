@@ -28,7 +28,7 @@ namespace ZALNEZA.TELNORIA.Relais.Requirements
             txtCERTIFICAT_Password.PasswordChar = '*';
 
             int top = 8;
-            AddField("URL du service web TELNORIA", txtWebServiceUrl, ref top);
+            AddField("URL du service web des messages HL7 du relais (HL7Message.asmx)", txtWebServiceUrl, ref top);
             AddField("URL du service web des messages de confirmation", txtWebServiceUrlMessageConfirmation, ref top);
             AddField("Nom d'usager DBSIMASS", txtDBSIMASS_UserName, ref top);
             AddField("Mot de passe DBSIMASS", txtDBSIMASS_Password, ref top);

@@ -1,5 +1,5 @@
-// Stand-in for the confirmation web service (HL7MessageConfirmation.asmx), served by xsp4 on
-// loopback. It reads the archive rows that the SQL Server stand-in writes to the store file:
+// Stand-in for the confirmation web service (HL7MessageConfirmation.asmx), served on loopback by
+// WebHost.cs. It reads the archive rows that the SQL Server stand-in writes to the store file:
 // a user's rows not yet ticketed go out as the URL-encoded DataSet XML the confirmation manager
 // reads, marked with a ticket; the ticket, sent back, marks them exported. It also keeps each
 // user's exclusion dates (table "Table", columns DateDebut and DateFin).

@@ -1,8 +1,9 @@
-// Stand-in for the TELNORIA web service (Telnoria.asmx), served by xsp4 on loopback. It checks the
-// account (Web.config), records each demande by its keys (cCode_etablissement, cCode_installation,
-// cReq_interne) in the store file, and answers a confirmation whose cCode_erreur is 0 on success
-// and 1000 or more when it refuses: 1000 unknown account, 1001 request without its keys, 1002
-// creation of a demande it already holds, 1003 any other operation on a demande it doesn't hold.
+// Stand-in for the TELNORIA web service (Telnoria.asmx), served on loopback by WebHost.cs. It
+// checks the account (Web.config), records each demande by its keys (cCode_etablissement,
+// cCode_installation, cReq_interne) in the store file, and answers a confirmation whose
+// cCode_erreur is 0 on success and 1000 or more when it refuses: 1000 unknown account, 1001 request
+// without its keys, 1002 creation of a demande it already holds, 1003 any other operation on a
+// demande it doesn't hold.
 using System;
 using System.Configuration;
 using System.Data;
