@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
+using SHL7MessageConfirmationMessageManagement;
 using Xunit;
 using ZALNEZA.TELNORIA.Server;
 using ZALNEZA.TELNORIA.Setting;
@@ -46,12 +47,30 @@ namespace TelnoriaTests
             return null;
         }
 
+        /// <summary>A download into a folder where the index can't be written.</summary>
+        public static bool UnwritableIndex(string controlId)
+        {
+            string root = Path.Combine(Path.GetTempPath(), Harness.Unique("telnoria-root-")) + "/";
+            Directory.CreateDirectory(root + "index.xml");
+            SHL7MessageConfirmationMessageManager manager = SHL7MessageConfirmationMessageManager.Instance;
+            manager.WebServiceUrl = Installation.Answers[1];
+            manager.Username = Harness.User;
+            manager.MessageRoot = root;
+            manager.CertificateEnabled = false;
+            MCRootNode downloaded = null;
+            return manager.downloadSHL7MessageConfirmation(controlId, ref downloaded);
+        }
+
         [Fact]
         public void TheTimerDownloadsTheConfirmationsUnderMessageRootAndSendsTheTicket()
         {
             string id = Harness.Unique("DL");
             Harness.Example(Harness.Adt("A05", id, Harness.Unique("R")), "CreationDemandeService");
 
+            // A download that can't write the index fails and sends no ticket, so the next one
+            // gets the confirmation again.
+            Assert.False(Installation.Current.Call<bool>(typeof(ConfirmationTests), "UnwritableIndex", id));
+            Assert.Equal("false", Harness.Archived(id)["Exported"]);
             Installation.Current.Call<object>(typeof(ConfirmationTests), "TimerDownload", id);
 
             Harness.WaitFor(() => (string)Harness.Archived(id)["Exported"] == "true");
@@ -66,21 +85,30 @@ namespace TelnoriaTests
             try
             {
                 string[] replies = new string[2];
-                using (TcpClient first = Harness.Connect())
                 using (TcpClient resend = Harness.Connect())
+                using (TcpClient last = Harness.Connect())
                 {
                     // The same text sent again waits on the reply of the first; the reply goes to
-                    // the connection that sent last.
-                    Harness.Write(first, accepted);
+                    // the connection that sent last, whether the one before was closed or not.
+                    using (TcpClient first = Harness.Connect())
+                    {
+                        Harness.Write(first, accepted);
+                        Thread.Sleep(500);
+                    }
                     Thread.Sleep(500);
                     Harness.Write(resend, accepted);
+                    Thread.Sleep(500);
+                    Harness.Write(last, accepted);
                     Harness.Example(accepted, "CreationDemandeService");
-                    replies[0] = Harness.Read(resend);
+                    replies[0] = Harness.Read(last);
                 }
                 Thread.Sleep(1000);
                 using (TcpClient client = Harness.Connect())
                 {
+                    // Another connection closing while the message waits leaves its reply alone.
                     Harness.Write(client, refused);
+                    Thread.Sleep(500);
+                    Harness.Connect().Close();
                     Harness.Example(refused, "ModificationDemandeService");
                     replies[1] = Harness.Read(client);
                 }

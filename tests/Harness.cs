@@ -24,6 +24,8 @@ namespace TelnoriaTests
     {
         public const int Port = 2575;
         public const string User = "relais", Password = "secret";
+        /// <summary>The orchestration host is another machine: its own event log.</summary>
+        public static readonly string OrchestrationEventLog = Path.Combine(Path.GetTempPath(), "telnoria-tests", "eventlog-orchestration");
 
         public static string Bin
         {
@@ -102,8 +104,7 @@ namespace TelnoriaTests
             start.WorkingDirectory = Bin;
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
-            // The orchestration host is another machine: its own event log.
-            start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(Path.GetTempPath(), "telnoria-tests", "eventlog-orchestration");
+            start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + OrchestrationEventLog;
             using (Process example = Process.Start(start))
             {
                 string output = example.StandardOutput.ReadToEnd();
@@ -254,10 +255,18 @@ namespace TelnoriaTests
         /// </summary>
         public static void Run(Type type, string method, params string[] args)
         {
-            File.Copy(Dir + "SHServiceManager.exe.config", Dir + "TelnoriaTests.dll.config", true);
+            RunAs("SHServiceManager", null, type, method, args);
+        }
+
+        /// <summary>The same, configured as another program, with its own event log if one is given.</summary>
+        public static void RunAs(string program, string eventLog, Type type, string method, params string[] args)
+        {
+            File.Copy(Dir + program + ".exe.config", Dir + "TelnoriaTests.dll.config", true);
             ProcessStartInfo start = new ProcessStartInfo("mono", "TelnoriaTests.dll " + type.Name + " " + method + " " + string.Join(" ", args));
             start.WorkingDirectory = Dir;
             start.UseShellExecute = false;
+            if (eventLog != null)
+                start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + eventLog;
             start.RedirectStandardError = true;
             using (Process process = Process.Start(start))
             {

@@ -54,10 +54,16 @@ namespace TelnoriaTests
             };
         }
 
-        public static object Uninstall()
+        /// <summary>In the installation: the uninstall action; whether another product's key under the vendor key stays.</summary>
+        public static bool Uninstall()
         {
+            using (RegistryKey other = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LANRITIA\AUTRE"))
+                other.SetValue("Version", "1.0");
             new RelaisInstallerActions().Uninstall(s_state);
-            return null;
+            bool kept = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\LANRITIA\AUTRE") != null;
+            if (kept)
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\LANRITIA\AUTRE");
+            return kept;
         }
 
         private static string Value(string file, string xpath)
@@ -87,11 +93,11 @@ namespace TelnoriaTests
         }
 
         [Fact]
-        public void UninstallRemovesTheRegistryTree()
+        public void UninstallRemovesTheProductsRegistryTreeOnly()
         {
             Installation installation = Installation.Installer;
 
-            installation.Call<object>(typeof(InstallerTests), "Uninstall");
+            Assert.True(installation.Call<bool>(typeof(InstallerTests), "Uninstall"));
             Assert.Null(installation.Call<string[]>(typeof(InstallerTests), "Registered"));
 
             // Installed again, for the other tests.

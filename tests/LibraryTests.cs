@@ -1,7 +1,9 @@
 // SHL7Message's jobs, through the example that plays the orchestration host.
 using System;
 using System.Data;
+using System.IO;
 using System.Linq;
+using SHL7Library;
 using Xunit;
 
 namespace TelnoriaTests
@@ -107,6 +109,36 @@ namespace TelnoriaTests
             Assert.DoesNotContain("xmlns", (string)patient["DemandeServiceAsXml"]);
             Assert.Contains("Element :PID/PhoneNumberBusiness[0]/PhoneNumber", (string)patient["ErrorDescription"]);
             Assert.Contains("<cCode_erreur>1003</cCode_erreur>", (string)Harness.Archived(ids[9])["ConfirmationAsXml"]);
+        }
+
+        public static object FailedLoads()
+        {
+            string[] files = { "config/SHL7/Plugins.cfg", "config/SHL7/SchemaMapping.xml", "config/SHL7/FunctoidWorkingData.xml", "pcf/HL7v231.pcf" };
+            foreach (string file in files)
+                File.Move(file, file + ".absent");
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => DictionnaryConfig.Current.Factory);
+                Assert.ThrowsAny<Exception>(() => SchemaMapping.Current.Factory);
+                Assert.ThrowsAny<Exception>(() => FunctoidWorkingData.Current.Factory);
+                Assert.ThrowsAny<Exception>(() => SHL7Factory.Current.Factory);
+            }
+            finally
+            {
+                foreach (string file in files)
+                    File.Move(file + ".absent", file);
+            }
+            Assert.NotNull(DictionnaryConfig.Current.Factory.DocumentElement);
+            Assert.NotNull(SchemaMapping.Current.Factory.DocumentElement);
+            Assert.NotNull(FunctoidWorkingData.Current.Factory.DocumentElement);
+            Assert.Equal(1, SHL7Factory.Current.Factory.IsDefinitionLoaded());
+            return null;
+        }
+
+        [Fact]
+        public void AFileThatFailedToLoadIsLoadedOnTheNextCall()
+        {
+            Installation.RunAs("SHL7Example", Harness.OrchestrationEventLog, typeof(LibraryTests), "FailedLoads");
         }
 
         [Fact]

@@ -6,6 +6,8 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.ServiceProcess;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -67,6 +69,20 @@ namespace TelnoriaTests
                 Click(main, "mnuStop");
                 Assert.Equal("Service stoppé...", Harness.Field<StatusBarPanel>(main, "staPanel1").Text);
                 Assert.Equal(Harness.Field<Icon>(main, "m_iconStatusStopped"), Harness.Field<NotifyIcon>(main, "notifyIconSGAS").Icon);
+                // The tray's stop item on a stopped service says so.
+                Click(main, "mnuStop");
+                Assert.Contains("n'est pas démarré", Ui.Messages.Single());
+
+                // Started and stopped elsewhere: the window shows it when it is activated.
+                ServiceController elsewhere = new ServiceController { ServiceName = "Service TELNORIA Relais" };
+                elsewhere.Start();
+                elsewhere.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
+                Harness.Invoke(main, "frmMain_Activated");
+                Assert.True(running());
+                elsewhere.Stop();
+                elsewhere.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMinutes(1));
+                Harness.Invoke(main, "frmMain_Activated");
+                Assert.False(running());
             }
             finally
             {
@@ -79,6 +95,25 @@ namespace TelnoriaTests
         public void TheServiceStartsAndStopsFromTheButtonsTheFileMenuAndTheTrayMenu()
         {
             Run("StartAndStop");
+        }
+
+        public static object StartAndClose()
+        {
+            bool[] visible = null;
+            Ui.Expect("frmMain", main =>
+            {
+                visible = new[] { Harness.Field<MenuItem>(main, "mnuConfig").Visible, Harness.Field<MenuItem>(main, "mnuUserConfig").Visible };
+                Harness.Field<MenuItem>(main, "mnuFermerGestionnaire").PerformClick();
+            });
+            typeof(frmMain).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { new string[0] });
+            Assert.Equal(new[] { false, true }, visible);
+            return null;
+        }
+
+        [Fact]
+        public void WithoutTheAdminArgumentOnlyTheApplicationConfigurationShowsAndTheCloseMenuEndsIt()
+        {
+            Run("StartAndClose");
         }
 
         private static DataSet Grid(Form form, string table)
@@ -151,7 +186,17 @@ namespace TelnoriaTests
                     Form form = Application.OpenForms.OfType<frmConfig>().Last();
                     DataTable dates = Grid(form, "Configuration des dates d'exception du téléchargement des message de confirmations").Tables["Table"];
                     if (pass == 0)
+                    {
                         dates.Rows.Add(start, start.AddDays(2));
+                        // When the service can't save them, the form stays open with the dates.
+                        DataRow settings = Harness.Field<ConfigHelper>(form, "configHelper").getFileConfigObject().Setting.Tables["Configuration_MessageConfirmation"].Rows[0];
+                        string url = (string)settings["WebServiceURL"];
+                        settings["WebServiceURL"] = "http://localhost:1/HL7MessageConfirmation.asmx";
+                        Click(form, "cmdOk");
+                        Assert.Contains("n'ont pas été sauvegardées", Ui.Messages.Single());
+                        Assert.True(form.Visible);
+                        settings["WebServiceURL"] = url;
+                    }
                     else
                         Assert.Contains(dates.Rows.Cast<DataRow>(), row => (DateTime)row["DateDebut"] == start);
                     Click(form, "cmdOk");
@@ -180,13 +225,16 @@ namespace TelnoriaTests
             try
             {
                 const string connection = "Data Source=localhost,14330;Initial Catalog=TELNORIA";
-                Ui.Expect("Form", prompt =>
-                {
-                    prompt.Controls.OfType<TextBox>().Single().Text = connection;
-                    prompt.Controls.OfType<Button>().Single().PerformClick();
-                });
+                foreach (string answer in new[] { "Data Source=autre;Initial Catalog=TELNORIA", connection })
+                    Ui.Expect("Form", prompt =>
+                    {
+                        prompt.Controls.OfType<TextBox>().Single().Text = answer;
+                        prompt.Controls.OfType<Button>().Single().PerformClick();
+                    });
                 Harness.Invoke(main, "mnuUserConfigApp_Click");
                 frmUserConfig form = Application.OpenForms.OfType<frmUserConfig>().Single();
+                // The connection changed with its button is saved too.
+                Click(form, "cmdChangeCon");
                 Harness.Field<TextBox>(form, "txtPort").Text = "0";
                 Click(form, "cmdConfirm");
                 Harness.Field<TextBox>(form, "txtPort").Text = "2590";

@@ -34,6 +34,17 @@ namespace TelnoriaTests
         }
 
         [Fact]
+        public void AKeyedSettingSetWhereNoRowMatchesIsFoundAgainByItsKey()
+        {
+            PipeSettings settings = new PipeSettings();
+            settings.SetConfigKey("Attachement", "Destination", "Source", "MSH/SendingApplication", "MSH/ReceivingApplication");
+            settings.SetConfigKey("Attachement", "Destination", "Source", "MSH/SendingApplication", "MSH/ReceivingFacility");
+
+            Assert.Equal("MSH/ReceivingFacility", settings.GetConfigKey("Attachement", "Destination", "Source", "MSH/SendingApplication"));
+            Assert.Equal(1, settings.Tables["Attachement"].Rows.Count);
+        }
+
+        [Fact]
         public void ValidationReportsEveryMissingOrTooLongElementAtOnce()
         {
             PipeValidation validation = Component(new PipeValidation(), "PipeValidation.cfg");

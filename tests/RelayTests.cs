@@ -3,6 +3,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using SYMPHONIA3ENGINELib;
 using Xunit;
 using ZALNEZA.TELNORIA.Pipeline;
@@ -70,16 +71,32 @@ namespace TelnoriaTests
         {
             Listener listener = new Listener(Installation.Config("listener.cfg"), Installation.Config("dictionary.cfg"));
             bool before = Harness.PortOpen();
+            // While another program holds the port, Start fails and a later Start still works.
+            TcpListener other = new TcpListener(IPAddress.Any, Harness.Port);
+            other.Start();
+            listener.Start();
+            bool refused = listener.State == Listener.ServerMode.stop;
+            other.Stop();
             listener.Start();
             bool started = Harness.PortOpen() && listener.State == Listener.ServerMode.started;
             listener.Stop();
-            return new[] { before, started, Harness.PortOpen() };
+            bool stopped = !Harness.PortOpen();
+            listener.Start();
+            try
+            {
+                bool restarted = Harness.Send(Harness.Adt("A05", "RS1", "R1")).Contains("\rMSA|AA|RS1|");
+                return new[] { before, refused, started, stopped, restarted };
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         [Fact]
         public void StartOpensThePortAndStopClosesIt()
         {
-            Assert.Equal(new[] { false, true, false }, Installation.Current.Call<bool[]>(typeof(RelayTests), "StartAndStop"));
+            Assert.Equal(new[] { false, true, true, true, true }, Installation.Current.Call<bool[]>(typeof(RelayTests), "StartAndStop"));
         }
 
         public static string[] Process(string[] messages)

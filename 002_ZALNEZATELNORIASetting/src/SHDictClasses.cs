@@ -46,16 +46,17 @@ namespace ZALNEZA.TELNORIA.Setting
             try
             {
                 // Only the first row matching the filter is used. When none matches, indexing [0]
-                // throws and a new empty row is appended instead. Single quotes in the value are
-                // doubled so they stay inside the quoted filter literal.
+                // throws and a new row holding the filter value is appended instead. Single quotes
+                // in the value are doubled so they stay inside the quoted filter literal.
                 objRow = objTable.Select(strRowFilterName + " = '" + strRowFilterValue.Replace("'", "''") + "'")[0];
             }
             catch
             {
-                // The new row gets no value in the filter column here, so a later Select on the
-                // same filter value will not find it.
+                // The new row gets the filter value, so a later Select on it finds the row.
                 objRow = objTable.NewRow();
                 objTable.Rows.Add(objRow);
+                SetConfigKeyStruct(strTableName, strRowFilterName);
+                objRow[strRowFilterName] = strRowFilterValue;
             }
             try
             {
@@ -310,7 +311,7 @@ namespace ZALNEZA.TELNORIA.Setting
             m_dsConfig.Tables[0].Columns["Emplacement_config"].Unique = true;
             m_dsConfig.Tables[0].Columns["NomLogique"].Unique = true;
             // The type is changed while the table is still empty, which DataColumn requires. The
-            // Boolean type lets ValidateColumn filter with Est_Type_Processeur = 1.
+            // Boolean type lets ValidateColumn filter with Est_Type_Processeur = true.
             m_dsConfig.Tables[0].Columns["Est_Type_Processeur"].DataType = Type.GetType("System.Boolean");
         }
 
@@ -350,7 +351,7 @@ namespace ZALNEZA.TELNORIA.Setting
                 if (!mustBeTypeProcessor)
                     filter = "NomLogique = '" + strName + "'";
                 else
-                    filter = "NomLogique = '" + strName + "' and Est_Type_Processeur = 1";
+                    filter = "NomLogique = '" + strName + "' and Est_Type_Processeur = true";
                 if (this.m_dsConfig.Tables["Configuration_Composante"].Select(filter).Length == 0)
                 {
                     return false;

@@ -54,13 +54,15 @@ namespace SHL7Library
                 {
                     if (_factory == null)
                     {
-                        _factory = new XmlDocument();
+                        // Kept only once loaded, so a failed load is tried again on the next call.
+                        XmlDocument factory = new XmlDocument();
 
                         AppSettingsReader objAppSettingsReader = new AppSettingsReader();
                         // Unlike the other holders, dictionnaryConfigFile is the full file path,
                         // not a folder.
                         string lPath = (string)objAppSettingsReader.GetValue("dictionnaryConfigFile", typeof(String));
-                       _factory.Load(lPath);
+                       factory.Load(lPath);
+                       _factory = factory;
 
                         // The event source here is sRelaisWebService-TELNORIA, not the
                         // orchestration source the other loaders use.

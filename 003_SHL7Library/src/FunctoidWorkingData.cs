@@ -51,13 +51,15 @@ namespace SHL7Library
                 {
                     if (_factory == null)
                     {
-                        _factory = new XmlDocument();
+                        // Kept only once loaded, so a failed load is tried again on the next call.
+                        XmlDocument factory = new XmlDocument();
 
                         AppSettingsReader objAppSettingsReader = new AppSettingsReader();
                         // FunctoidFolder is a folder; the file name is joined on, so a trailing
                         // separator is optional.
                         string lPath = (string)objAppSettingsReader.GetValue("FunctoidFolder", typeof(String));
-                        _factory.Load(Path.Combine(lPath, "FunctoidWorkingData.xml"));
+                        factory.Load(Path.Combine(lPath, "FunctoidWorkingData.xml"));
+                        _factory = factory;
 
                         EventLog l = new EventLog("TELNORIA", Dns.GetHostName(), "sOrchestration-TELNORIA");
                         // Logged only after the file has loaded without an exception.

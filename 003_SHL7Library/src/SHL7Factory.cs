@@ -54,13 +54,16 @@ namespace SHL7Library
                 {
                     if (_factory == null)
                     {
-                        _factory = new SYMPHONIA3ENGINELib.MessageFactoryClass();
+                        // Kept only once its definition is loaded, so a failed load is tried
+                        // again on the next call.
+                        SYMPHONIA3ENGINELib.IMessageFactory factory = new SYMPHONIA3ENGINELib.MessageFactoryClass();
 
                         AppSettingsReader objAppSettingsReader = new AppSettingsReader();
                         // SYMPHONIAFactoryDefinition is handed to LoadDefinition as is, with no
                         // folder joined on.
                         string lPath = (string)objAppSettingsReader.GetValue("SYMPHONIAFactoryDefinition", typeof(String));
-                        _factory.LoadDefinition(lPath);
+                        factory.LoadDefinition(lPath);
+                        _factory = factory;
 
                         EventLog l = new EventLog("TELNORIA", Dns.GetHostName(), "sOrchestration-TELNORIA");
                         l.WriteEntry("SYMPHONIA Factory Definition Loading..", EventLogEntryType.Information);

@@ -51,12 +51,14 @@ namespace SHL7Library
                 {
                     if (_factory == null)
                     {
-                        _factory = new XmlDocument();
+                        // Kept only once loaded, so a failed load is tried again on the next call.
+                        XmlDocument factory = new XmlDocument();
                         AppSettingsReader objAppSettingsReader = new AppSettingsReader();
                         // SchemaMappingFolder is a folder; Path.Combine joins on the fixed name
                         // SchemaMapping.xml.
                         string lPath = (string)objAppSettingsReader.GetValue("SchemaMappingFolder", typeof(String));
-                        _factory.Load(Path.Combine(lPath, "SchemaMapping.xml"));
+                        factory.Load(Path.Combine(lPath, "SchemaMapping.xml"));
+                        _factory = factory;
 
 
                         EventLog l = new EventLog("TELNORIA", Dns.GetHostName(), "sOrchestration-TELNORIA");

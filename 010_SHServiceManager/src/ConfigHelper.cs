@@ -106,7 +106,10 @@ namespace SHServiceManager
         {
             // If the registry key is missing, OpenSubKey returns null and this throws; a missing
             // value returns null instead.
-            return (string)Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\LANRITIA\\TELNORIA\\DBSIMASS").GetValue("DBSIMASS_UserName");
+            using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\LANRITIA\\TELNORIA\\DBSIMASS"))
+            {
+                return (string)key.GetValue("DBSIMASS_UserName");
+            }
         }
 
         #region Exceptions informations

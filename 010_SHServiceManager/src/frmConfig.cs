@@ -176,12 +176,12 @@ namespace SHServiceManager
             // keeps it true, so those paths save.
             if (m_blnSave)
             {
-                if (ReflectionHelper.HasInterface((getFileConfigObject()).GetType(), "ZALNEZA.TELNORIA.Pipeline.IPipelineProcessor"))
-                {
-                    getConfigHelper().savePipeLineProcessor();
-                }
                 try
                 {
+                    if (ReflectionHelper.HasInterface((getFileConfigObject()).GetType(), "ZALNEZA.TELNORIA.Pipeline.IPipelineProcessor"))
+                    {
+                        getConfigHelper().savePipeLineProcessor();
+                    }
                     // The exception-dates entry is checked first, then the confirmation table.
                     // Every other table falls through to the plain settings save.
                     if (isConfigExceptionMessagesConfSelected())
@@ -212,15 +212,20 @@ namespace SHServiceManager
 
         private void saveExceptionMessages()
         {
-            // Here the source is a DataTable, because setDataGrid bound Tables[0] of the
-            // web-service DataSet when this entry was selected.
-            DataSet message = ((DataTable)dataGrid1.DataSource).DataSet;
+            // The source is a DataTable when setDataGrid bound Tables[0] of the web-service
+            // DataSet for this entry; when that fetch failed there are no dates to save.
+            DataTable dates = dataGrid1.DataSource as DataTable;
+            if (dates == null)
+                return;
+            DataSet message = dates.DataSet;
 
             SHL7MessageConfirmationMessageManager.Instance.WebServiceUrl = getConfigHelper().getExceptionsWebServiceUrl();
             SHL7MessageConfirmationMessageManager.Instance.Username = getConfigHelper().getUsername();
             SHL7MessageConfirmationMessageManager.Instance.LogEnabled = getConfigHelper().getExceptionsActiveTrace();
 
             bool blnSaveOk = SHL7MessageConfirmationMessageManager.Instance.setDateExclusionMessageConfirmation(message); 
+            if (!blnSaveOk)
+                throw new Exception("Les dates d'exception n'ont pas été sauvegardées par le service web " + SHL7MessageConfirmationMessageManager.Instance.WebServiceUrl);
 
         }
 
@@ -263,14 +268,15 @@ namespace SHServiceManager
         private void cmdShowClass_Click(object sender, System.EventArgs e)
         {
 
-            // The three values below are written to this form's helper. setConfigHelper is never
-            // called on the new form.
+            // The new form gets a helper of its own, so this form keeps its settings file.
             frmConfig form = new frmConfig();
+            ConfigHelper formConfigHelper = new ConfigHelper();
 
-            getConfigHelper().StrConfigObjectAssemblyFile = "Listener.dll";
-            getConfigHelper().StrConfigObjectName = "ZALNEZA.TELNORIA.Setting.ConfigDictionary";
-            getConfigHelper().StrFileLocation = "c:\\CONFIGDICTIONARY.cfg";
+            formConfigHelper.StrConfigObjectAssemblyFile = "Listener.dll";
+            formConfigHelper.StrConfigObjectName = "ZALNEZA.TELNORIA.Setting.ConfigDictionary";
+            formConfigHelper.StrFileLocation = "c:\\CONFIGDICTIONARY.cfg";
 
+            form.setConfigHelper(formConfigHelper);
             form.Show();
         }
 

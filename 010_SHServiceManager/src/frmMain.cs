@@ -573,7 +573,7 @@ namespace SHServiceManager
 			this.WindowState = System.Windows.Forms.FormWindowState.Minimized;
 			this.Load += new System.EventHandler(this.frmMain_Load);
 			this.Activated += new System.EventHandler(this.frmMain_Activated);
-			this.Closing += new System.ComponentModel.CancelEventHandler(this.frmMain_Closing);
+			this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.frmMain_Closing);
 			((System.ComponentModel.ISupportInitialize)(this.staPanel1)).EndInit();
 			((System.ComponentModel.ISupportInitialize)(this.eventLog1)).EndInit();
 			((System.ComponentModel.ISupportInitialize)(this.picMainRunning)).EndInit();
@@ -604,7 +604,6 @@ namespace SHServiceManager
 			}
 			catch
 			{}
-		    m_blnAdminMode = true;
 			Application.Run(new frmMain());
 		}
 
@@ -689,11 +688,14 @@ namespace SHServiceManager
 			this.WindowState = System.Windows.Forms.FormWindowState.Normal;
 		}
 
-		private void frmMain_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+		private void frmMain_Closing(object sender, System.Windows.Forms.FormClosingEventArgs e)
 		{
 			// The window can never be closed from its caption button. Closing is cancelled and the
 			// form is only minimised and removed from the taskbar, so the tray icon stays. The
-			// application ends only through Application.Exit in the two close menu items.
+			// application ends through Application.Exit in the two close menu items, or when
+			// Windows ends the session.
+			if (e.CloseReason != CloseReason.UserClosing)
+				return;
 			e.Cancel = true;
 			this.WindowState = System.Windows.Forms.FormWindowState.Minimized;
 			try{this.ShowInTaskbar = false;}catch{}
@@ -706,10 +708,17 @@ namespace SHServiceManager
 
 		private void mnuFileStop_Click(object sender, System.EventArgs e)
 		{
-			serController.Stop();
-			// WaitForStatus throws a System.ServiceProcess.TimeoutException if the service is not
-			// stopped within one minute. There is no catch here, unlike the start handler.
-			serController.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 1, 0));
+			try
+			{
+				serController.Stop();
+				// WaitForStatus throws a System.ServiceProcess.TimeoutException if the service is
+				// not stopped within one minute.
+				serController.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 1, 0));
+			}
+			catch(Exception ex) 
+			{
+				MessageBox.Show(ex.Message + System.Environment.NewLine + ex.StackTrace);
+			}
 
 			InitializeMenu();
 		}
@@ -827,6 +836,8 @@ namespace SHServiceManager
 
 		private void UpdateStatus()
 		{
+			// The controller keeps the status it last read; the service may have changed since.
+			serController.Refresh();
 			if (serController.Status == ServiceControllerStatus.Stopped)
 			{
 				cmdStart.Enabled = true;

@@ -208,8 +208,8 @@ namespace SHServiceManager
 			}
 			catch (Exception exp)
 			{
-				// Errors only reach the event log. The form gives no message.
 				System.Diagnostics.EventLog.WriteEntry("Dev-ID, Application Setup", exp.Message);
+				MessageBox.Show("Erreur: " + exp.Message);
 			}
 		}
 
@@ -223,6 +223,7 @@ namespace SHServiceManager
 			}
 
 			txtConnection.Text = strCon;
+			UpdateDatabaseConfig(strCon);
 		}
 
 		private void cmdConfirm_Click(object sender, System.EventArgs e)
@@ -260,11 +261,12 @@ namespace SHServiceManager
 					}
 					catch (Exception exp)
 					{
+						// The form stays open, so the port can be saved again.
 						System.Diagnostics.EventLog.WriteEntry("Dev-ID, Application Setup", exp.Message);
+						MessageBox.Show("Erreur: " + exp.Message);
+						return;
 					}
 
-					// The form closes even when writing the port failed, because the failure is
-					// only logged.
 					Close();
 				}
 			}

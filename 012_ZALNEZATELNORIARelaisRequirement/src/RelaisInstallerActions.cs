@@ -80,9 +80,8 @@ namespace ZALNEZA.TELNORIA.Relais.Requirements
 
         private void Configure_DictionaryFile()
         {
-            // Any failure, such as a missing file or a locked file, shows only a message box and
-            // returns. Install then carries on with the next step, and the file keeps whatever it
-            // had.
+            // Any failure, such as a missing file or a locked file, shows a message box and fails
+            // the install, as do the other file patches.
             try
             {
                 string data = File.ReadAllText(DictionaryFilePath);
@@ -103,6 +102,7 @@ namespace ZALNEZA.TELNORIA.Relais.Requirements
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
+                throw;
             }
         }
 
@@ -119,6 +119,7 @@ namespace ZALNEZA.TELNORIA.Relais.Requirements
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
+                throw;
             }
         }
 
@@ -135,6 +136,7 @@ namespace ZALNEZA.TELNORIA.Relais.Requirements
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
+                throw;
             }
         }
 
@@ -149,6 +151,7 @@ namespace ZALNEZA.TELNORIA.Relais.Requirements
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
+                throw;
             }
         }
 
@@ -168,17 +171,26 @@ namespace ZALNEZA.TELNORIA.Relais.Requirements
                 string DBSIMASS_Password = CrypthographyHelper.EncryptString(webServiceInfo.DBSIMASS_Password, "ENCRYPTION_KEY_PLACEHOLDER");
                 // CreateSubKey opens the key if it already exists, so a reinstall overwrites these
                 // values instead of failing.
-                Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LANRITIA\TELNORIA\DBSIMASS").SetValue("DBSIMASS_UserName", DBSIMASS_UserName);
-                Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LANRITIA\TELNORIA\DBSIMASS").SetValue("DBSIMASS_Password", DBSIMASS_Password);
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LANRITIA\TELNORIA\DBSIMASS"))
+                {
+                    key.SetValue("DBSIMASS_UserName", DBSIMASS_UserName);
+                    key.SetValue("DBSIMASS_Password", DBSIMASS_Password);
+                }
 
                 string CERTIFICAT_Store = webServiceInfo.CERTIFICAT_Store;
                 string CERTIFICAT_Password = CrypthographyHelper.EncryptString(webServiceInfo.CERTIFICAT_Password, "<certificate-passphrase>");
-                Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LANRITIA\TELNORIA\CERTIFICAT").SetValue("CERTIFICAT_Store", CERTIFICAT_Store);
-                Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LANRITIA\TELNORIA\CERTIFICAT").SetValue("CERTIFICAT_Password", CERTIFICAT_Password);
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LANRITIA\TELNORIA\CERTIFICAT"))
+                {
+                    key.SetValue("CERTIFICAT_Store", CERTIFICAT_Store);
+                    key.SetValue("CERTIFICAT_Password", CERTIFICAT_Password);
+                }
                 // These version numbers are fixed strings written on every install, whatever the
                 // installed binaries report.
-                Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LANRITIA\TELNORIA\VERSION").SetValue("PCFVersion", "1.6");
-                Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LANRITIA\TELNORIA\VERSION").SetValue("RelaisVersion", "7.4.0");
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LANRITIA\TELNORIA\VERSION"))
+                {
+                    key.SetValue("PCFVersion", "1.6");
+                    key.SetValue("RelaisVersion", "7.4.0");
+                }
 
                 string data = File.ReadAllText(WebServiceConfigFilePath);
                 // Each replacement only fires when the file still holds the exact localhost
@@ -192,6 +204,7 @@ namespace ZALNEZA.TELNORIA.Relais.Requirements
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
+                throw;
             }
         }
 
@@ -241,9 +254,8 @@ namespace ZALNEZA.TELNORIA.Relais.Requirements
         {
             try
             {
-                // This deletes the whole vendor key tree, including keys written by anything else
-                // under it, and not only the TELNORIA values.
-                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\LANRITIA");
+                // Only this product's tree goes; other keys under the vendor key stay.
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\LANRITIA\TELNORIA");
             }
             catch (Exception ex)
             {

@@ -2,7 +2,8 @@
 // sees it: Mono's throws NotImplementedException on Linux. For SHServiceManager only (its folder
 // is put on MONO_PATH by the start command). A service is the program named by the appSetting
 // that bears the service's name; it runs under mono-service, and its state is read from
-// mono-service's lock file beside the program (the file holds the process id).
+// mono-service's lock file beside the program (the file holds the process id). Like the
+// framework's controller, it keeps the status it read until Refresh (WaitForStatus refreshes).
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
@@ -41,14 +42,26 @@ namespace System.ServiceProcess
             get { return Program + ".lock"; }
         }
 
+        private ServiceControllerStatus? m_status;
+
         public ServiceControllerStatus Status
         {
-            get { return ProcessId() > 0 ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped; }
+            get
+            {
+                if (m_status == null)
+                    m_status = ProcessId() > 0 ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
+                return m_status.Value;
+            }
+        }
+
+        public void Refresh()
+        {
+            m_status = null;
         }
 
         public void Start()
         {
-            if (Status == ServiceControllerStatus.Running)
+            if (ProcessId() > 0)
                 throw new InvalidOperationException("Le service " + ServiceName + " est déjà démarré");
             // A lock file left by a process that died would stop mono-service from starting.
             File.Delete(LockFile);
@@ -69,7 +82,7 @@ namespace System.ServiceProcess
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
             DateTime end = DateTime.Now + timeout;
-            while (Status != desiredStatus)
+            for (Refresh(); Status != desiredStatus; Refresh())
             {
                 if (DateTime.Now > end)
                     throw new TimeoutException("Le service " + ServiceName + " n'a pas atteint l'état " + desiredStatus);

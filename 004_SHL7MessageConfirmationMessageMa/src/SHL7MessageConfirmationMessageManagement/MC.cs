@@ -270,6 +270,7 @@ namespace SHL7MessageConfirmationMessageManagement
                 if (sw != null)
                     sw.Close();
                 Console.Out.WriteLine(e.ToString());
+                throw;
             }
         }
 

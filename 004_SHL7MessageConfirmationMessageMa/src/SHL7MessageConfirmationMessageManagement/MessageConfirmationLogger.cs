@@ -96,10 +96,10 @@ namespace SHL7MessageConfirmationMessageManagement
 
         private string diffMinutes(DateTime debut, DateTime fin)
         {
-            // Treats the difference as a time of day, so spans of 24 h or more lose the days, and
-            // a negative span throws. Fields are not padded, e.g. 1 min 5.042 s gives "0:1:5.42".
-            DateTime dateTime = new DateTime(fin.Ticks - debut.Ticks);
-            return dateTime.Hour + ":" + dateTime.Minute + ":" + dateTime.Second + "." + dateTime.Millisecond;
+            // Hours include whole days; milliseconds have three digits, e.g. 1 min 5.042 s gives
+            // "0:1:5.042".
+            TimeSpan span = fin - debut;
+            return (int)span.TotalHours + ":" + span.Minutes + ":" + span.Seconds + "." + span.Milliseconds.ToString("000");
         }	
 	}
 }

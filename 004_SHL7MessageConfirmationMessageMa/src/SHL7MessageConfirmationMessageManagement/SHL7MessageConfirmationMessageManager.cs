@@ -217,7 +217,7 @@ namespace SHL7MessageConfirmationMessageManagement
 
         /// <summary>
         /// FileMode.Create truncates the existing index first, so a failure during serialization
-        /// leaves a partial or empty file; errors are only logged.
+        /// leaves a partial or empty file; errors are logged and passed on to the caller.
         /// </summary>
         private void serializeMCRootNode(MCRootNode rootNode)
         {            
@@ -246,6 +246,7 @@ namespace SHL7MessageConfirmationMessageManagement
                 if (fs != null)
                     fs.Close();
                 this.eventLog.logError(e.ToString());
+                throw;
             }
         }
 
@@ -369,8 +370,7 @@ namespace SHL7MessageConfirmationMessageManagement
                     //Merge deserializeMessageRootNode and wsMessageRootNode together
                     deserializeMessageRootNode.merge(wsMessageRootNode);
                     
-                    // Writing errors are logged inside serializeMCRootNode and not rethrown, so
-                    // the ticket is still sent after a failed write.
+                    // A writing error ends the download as failed, before the ticket is sent.
                     this.serializeMCRootNode(deserializeMessageRootNode);
                 }
 

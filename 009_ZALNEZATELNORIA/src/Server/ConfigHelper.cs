@@ -111,9 +111,11 @@ namespace ZALNEZA.TELNORIA.Server
 
         public string getUsername()
         {
-            RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\LANRITIA\\TELNORIA\\DBSIMASS");
-            // Throws if the registry key is absent; returns null if only the value is missing.
-            return (string)key.GetValue("DBSIMASS_UserName");
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\LANRITIA\\TELNORIA\\DBSIMASS"))
+            {
+                // Throws if the registry key is absent; returns null if only the value is missing.
+                return (string)key.GetValue("DBSIMASS_UserName");
+            }
         }
 
         public String getExceptionsWebServiceUrl()

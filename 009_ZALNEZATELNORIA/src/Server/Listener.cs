@@ -139,7 +139,7 @@ namespace ZALNEZA.TELNORIA.Server
             // Detaches the closing socket from the waiting message, so that a late confirmation is
             // not written to a closed connection. A resend of the same message later attaches a
             // new connection.
-            if (WaitingMessage.LastMessage != null)
+            if (WaitingMessage.LastMessage != null && WaitingMessage.LastMessage.Connection == connection)
                 WaitingMessage.LastMessage.Connection = null;
             connection.Disconnect();
 
@@ -258,11 +258,16 @@ namespace ZALNEZA.TELNORIA.Server
             objTracing.EventObject = objLog;
             objSymphonia.FactoryObject = (MessageFactory)m_MainFactory;
             objErrorsRetriever.ErrorsObject = objErrors;
-            // Launch the Error Element
-            objElem.ExecPipeline(ref strInMessage, ref strOutMessage);
-
-            // Close Log Only
-            objLog.Close();
+            try
+            {
+                // Launch the Error Element
+                objElem.ExecPipeline(ref strInMessage, ref strOutMessage);
+            }
+            finally
+            {
+                // Close Log Only
+                objLog.Close();
+            }
         }
 
         #endregion
@@ -544,7 +549,9 @@ namespace ZALNEZA.TELNORIA.Server
             }
             catch
             {
+                // Start fails with it, so the server is not marked started.
                 ManageError(new Errors((long)-1, "Impossible d'ecoute", Error.ErrorLevel.Semisevere, ToString()));
+                throw;
             }
         }
 
@@ -559,14 +566,13 @@ namespace ZALNEZA.TELNORIA.Server
         }
 
         /// <summary>
-        /// The dictionaries are set to null rather than emptied. A later Start relies on
-        /// InitializePipelineObjects and has no new instances to add to.
+        /// The dictionaries are emptied, so a later Start fills them again through
+        /// InitializePipelineObjects; the component dictionary stays for that Start.
         /// </summary>
         private void StopPipeline()
         {
-            m_PipeInstances = null;
-            m_FactoryInstances = null;
-            m_mainConfigDictionary = null;
+            m_PipeInstances.Clear();
+            m_FactoryInstances.Clear();
 
             if (m_blnTraceEnable)
                 DoWriteEntryCustom("Fin du pipeline ", EventLogEntryType.Information);
@@ -785,6 +791,7 @@ namespace ZALNEZA.TELNORIA.Server
                         if (WaitingMessage.LastMessage.Connection == null)
                         {
                             Trace.WriteLine("Last message resent. restarting thread.");
+                            WaitingMessage.LastMessage.Connection = connection;
                         }
                         else
                         {

@@ -31,9 +31,9 @@ namespace ZALNEZA.TELNORIA.Util
             for (int i = 0; i < errors.Count(); ++i) {
                 retVal += "<Error>";
                 retVal += "<Code>" + errors.Item(i).Code + "</Code>";
-                retVal += "<Message>" + errors.Item(i).Message + "</Message>";
+                retVal += "<Message>" + System.Security.SecurityElement.Escape(errors.Item(i).Message) + "</Message>";
                 retVal += "<MessageLevel>" + errors.Item(i).MessageLevel + "</MessageLevel>";
-                retVal += "<Source>" + errors.Source + "</Source>";
+                retVal += "<Source>" + System.Security.SecurityElement.Escape(errors.Item(i).Source) + "</Source>";
                 retVal += "</Error>";
             }
             retVal += "</Errors>";
@@ -94,6 +94,7 @@ namespace ZALNEZA.TELNORIA.Util
         private ErrorLevel m_errLevel; //level of error - major or minor
         private long m_lngCode;  //actual error number
         private string m_strMessage; //actual error message
+        private string m_strSource; //where the error was raised
 
         //Class constructor
         public Error(long lngCode, string strMessage,
@@ -102,12 +103,19 @@ namespace ZALNEZA.TELNORIA.Util
             m_errLevel = errLevel;
             m_lngCode = lngCode;
             m_strMessage = strMessage;
+            m_strSource = strSource;
         }
 
         //Return error message of the actual error
         public string Message
         {
             get { return m_strMessage; }
+        }
+
+        //Return where the actual error was raised
+        public string Source
+        {
+            get { return m_strSource; }
         }
 
         //return the number of the actual error
