@@ -1,4 +1,4 @@
-// Stand-in for the native TCP component BririRio.dll and its COM interop PelroRen (001_PelroRen).
+// Stand-in for the native TCP component BririRio.dll and its COM interop PelroRen (PelroRen/).
 // Mono has no COM, so this managed assembly, with the same name and public types, takes the place
 // of both in bin/. Real TCP: Listen accepts connections, each connection reads MLLP frames
 // (0x0B message 0x1C 0x0D) and raises NewMessage once per complete message; SendMessage writes one

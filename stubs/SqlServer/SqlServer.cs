@@ -1,4 +1,4 @@
-// Stand-in for the SQL Server that SHL7Message (003) keeps its messages in: a small TDS server on
+// Stand-in for the SQL Server that SHL7Message (SHL7Library) keeps its messages in: a small TDS server on
 // loopback, enough for Mono's SqlClient (pre-login without encryption, login, RPC requests). It
 // runs the five STP_ procedures the library calls and answers the parameter query of
 // SqlCommandBuilder.DeriveParameters; the rows go to the store file (Store.cs) that its
