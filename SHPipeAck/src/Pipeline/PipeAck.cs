@@ -111,8 +111,6 @@ namespace ZALNEZA.TELNORIA.Pipeline
             string strErrorMessage = null;
             int intIndex = 0;
             string strValeurIdentificateur = null;
-            Exception ex;
-            DataRow objRow = null;
             string strValeur = null;
             string strValeurGeneree = null;
             string strValeurSource = null;
@@ -176,9 +174,8 @@ namespace ZALNEZA.TELNORIA.Pipeline
                     strValeurIdentificateur =
                         objMsaRequest.GetElementAt("PID/PatientIdentifierList[0]/IDNumber").GetValue();
                 }
-                catch (Exception exc)
+                catch
                 {
-                    ex = exc;
                     // "-1" marks a request whose PID patient identifier could not be read, so the
                     // ack text still starts with an identifier field.
                     strValeurIdentificateur = "-1";
@@ -199,9 +196,8 @@ namespace ZALNEZA.TELNORIA.Pipeline
                 objMsaResponse.GetElementAt("MSA/TextMessage").SetValue(strErrorMessage);
 
                 // Gestion des assignations
-                foreach (DataRow tempLoopVar_objRow in m_dsConfig.Tables[CE_MESSAGEMAPPING].Rows)
+                foreach (DataRow objRow in m_dsConfig.Tables[CE_MESSAGEMAPPING].Rows)
                 {
-                    objRow = tempLoopVar_objRow;
                     // La valeur à assigner
                     strValeur = "";
                     strValeurGeneree = "";
@@ -258,13 +254,12 @@ namespace ZALNEZA.TELNORIA.Pipeline
                         // Mettre la valeur à la quel destination
                         objMsaResponse.GetElementAt(objRow[CE_MESSAGEMAPPING_DESTI].ToString()).SetValue(strValeur);
                     }
-                    catch (Exception exc2)
+                    catch
                     {
                         // When reading the source or writing the destination fails, the row's
                         // default value is written instead; if the destination itself is invalid
                         // this second write throws and aborts the whole acknowledgement through
                         // the outer catch.
-                        ex = exc2;
                         // Sinon on met la valeur par défaut à la destination
                         strValeur = objRow[CE_MESSAGEMAPPING_DEFAU].ToString();
                         objMsaResponse.GetElementAt(objRow[CE_MESSAGEMAPPING_DESTI].ToString()).SetValue(strValeur);
@@ -275,9 +270,8 @@ namespace ZALNEZA.TELNORIA.Pipeline
                 strOutMessage = objMsaResponse.GetValue().ToString();
 
             }
-            catch (Exception exc3)
+            catch (Exception ex)
             {
-                ex = exc3;
                 // Si la trace est activée écriture d'une trace d'erreur
                 if (m_blnTraceEnable)
                     m_objEvent.WriteEntry("PipeAck: Erreur: " + ex.ToString(), EventLogEntryType.Error);

@@ -30,8 +30,8 @@ namespace ZALNEZA.TELNORIA.Pipeline
 
             // Both settings are typed as Boolean, so the stored values read back as "True" or
             // "False"; the comparisons upper-case them.
-            m_dsConfig.Tables[0].Columns[0].DataType = System.Type.GetType("System.Boolean");
-            m_dsConfig.Tables[0].Columns[1].DataType = System.Type.GetType("System.Boolean");
+            m_dsConfig.Tables[CE_MAINCONFIG].Columns[CE_ENABLETRACING].DataType = System.Type.GetType("System.Boolean");
+            m_dsConfig.Tables[CE_MAINCONFIG].Columns[CE_ENABLEVALIDATION].DataType = System.Type.GetType("System.Boolean");
 
         }
         /// <summary>

@@ -28,8 +28,8 @@ namespace ZALNEZA.TELNORIA.Pipeline
 			// Both keys are typed Boolean so the settings table holds true/false; ExecPipeline
 			// compares their uppercased text to "TRUE", so any other value, including empty,
 			// leaves the feature off.
-			m_dsConfig.Tables[0].Columns[0].DataType = Type.GetType("System.Boolean");
-			m_dsConfig.Tables[0].Columns[1].DataType = Type.GetType("System.Boolean");
+			m_dsConfig.Tables[CE_MAINCONFIG].Columns[CE_ENABLEVALIDATION].DataType = Type.GetType("System.Boolean");
+			m_dsConfig.Tables[CE_MAINCONFIG].Columns[CE_ENABLETRACING].DataType = Type.GetType("System.Boolean");
 		}
 		#region IPipelineElement Members
 
@@ -120,7 +120,7 @@ namespace ZALNEZA.TELNORIA.Pipeline
 		{
 			get
 			{
-				return ((PipeSettings)m_dsConfig);
+				return m_dsConfig;
 			}
 			set
 			{

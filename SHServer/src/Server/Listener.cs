@@ -107,7 +107,7 @@ namespace ZALNEZA.TELNORIA.Server
 
         public void InitComponentColumn()
         {
-            ComponentColumn = ((DataSet)m_dsConfig).Tables[CE_CONFIGFILES].Columns[CE_COMPONENT];
+            ComponentColumn = m_dsConfig.Tables[CE_CONFIGFILES].Columns[CE_COMPONENT];
         }
 
         #endregion
@@ -237,7 +237,7 @@ namespace ZALNEZA.TELNORIA.Server
 
             // This reads row 0 of the main configuration, so that table must have at least one
             // row.
-            ConfigDictionary.ConfigStruct config = m_mainConfigDictionary.GetConfigStruct(((DataSet)m_dsConfig).Tables[CE_MAINCONFIG].Rows[0][CE_ACKCOMPONENT].ToString());
+            ConfigDictionary.ConfigStruct config = m_mainConfigDictionary.GetConfigStruct(m_dsConfig.Tables[CE_MAINCONFIG].Rows[0][CE_ACKCOMPONENT].ToString());
 
             string strAssemblyFilePath = config.Assembly;
             string strClassName = config.Class;
@@ -299,7 +299,7 @@ namespace ZALNEZA.TELNORIA.Server
                 m_dsConfig.SetConfigKeyStruct(CE_CONFIGFILES, CE_PIPELINEACTIVE);
 
 
-                ((DataSet)m_dsConfig).Tables[CE_CONFIGFILES].Columns[CE_VERSION].Unique = true;
+                m_dsConfig.Tables[CE_CONFIGFILES].Columns[CE_VERSION].Unique = true;
 
                 m_dsConfig.SetConfigKeyStruct(CE_MAINCONFIG, CE_ENABLETRACING);
                 m_dsConfig.SetConfigKeyStruct(CE_MAINCONFIG, CE_MODESYNCHRONOUS);
@@ -307,12 +307,12 @@ namespace ZALNEZA.TELNORIA.Server
                 m_dsConfig.SetConfigKeyStruct(CE_MAINCONFIG, CE_SYNCHRONOUSDELAISUIVANT);
                 m_dsConfig.SetConfigKeyStruct(CE_MAINCONFIG, CE_SYNCHRONOUSMESSAGETIMEOUT);
 
-                ((DataSet)m_dsConfig).Tables[CE_MAINCONFIG].Columns[CE_ENABLETRACING].DataType = Type.GetType("System.Boolean");
-                ((DataSet)m_dsConfig).Tables[CE_CONFIGFILES].Columns[CE_PIPELINEACTIVE].DataType = Type.GetType("System.Boolean");
-                ((DataSet)m_dsConfig).Tables[CE_MAINCONFIG].Columns[CE_MODESYNCHRONOUS].DataType = Type.GetType("System.Boolean");
-                ((DataSet)m_dsConfig).Tables[CE_MAINCONFIG].Columns[CE_SYNCHRONOUSPREMIERDELAI].DataType = Type.GetType("System.Int32");
-                ((DataSet)m_dsConfig).Tables[CE_MAINCONFIG].Columns[CE_SYNCHRONOUSDELAISUIVANT].DataType = Type.GetType("System.Int32");
-                ((DataSet)m_dsConfig).Tables[CE_MAINCONFIG].Columns[CE_SYNCHRONOUSMESSAGETIMEOUT].DataType = Type.GetType("System.Int32");
+                m_dsConfig.Tables[CE_MAINCONFIG].Columns[CE_ENABLETRACING].DataType = Type.GetType("System.Boolean");
+                m_dsConfig.Tables[CE_CONFIGFILES].Columns[CE_PIPELINEACTIVE].DataType = Type.GetType("System.Boolean");
+                m_dsConfig.Tables[CE_MAINCONFIG].Columns[CE_MODESYNCHRONOUS].DataType = Type.GetType("System.Boolean");
+                m_dsConfig.Tables[CE_MAINCONFIG].Columns[CE_SYNCHRONOUSPREMIERDELAI].DataType = Type.GetType("System.Int32");
+                m_dsConfig.Tables[CE_MAINCONFIG].Columns[CE_SYNCHRONOUSDELAISUIVANT].DataType = Type.GetType("System.Int32");
+                m_dsConfig.Tables[CE_MAINCONFIG].Columns[CE_SYNCHRONOUSMESSAGETIMEOUT].DataType = Type.GetType("System.Int32");
 
                 m_dsConfig.Persist(strConfigFilePath);
                 DoWriteEntryApp("Sauvegarde de config du listener", EventLogEntryType.Information);
@@ -340,18 +340,18 @@ namespace ZALNEZA.TELNORIA.Server
                 {
                     // The error is logged before the throw, and m_dsConfig keeps its previous
                     // value.
-                    ManageError(new Errors((long)-1, "Valeur invalide", Error.ErrorLevel.Semisevere, ToString()));
+                    ManageError(new Errors(-1, "Valeur invalide", Error.ErrorLevel.Semisevere, ToString()));
                     throw new System.Exception("Valeur Invalide");
                 }
 
-                blnValidate = m_mainConfigDictionary.ValidateColumn(value, ((DataSet)m_dsConfig).Tables[CE_MAINCONFIG].Columns[CE_ACKCOMPONENT], false);
+                blnValidate = m_mainConfigDictionary.ValidateColumn(value, m_dsConfig.Tables[CE_MAINCONFIG].Columns[CE_ACKCOMPONENT], false);
 
                 if (!blnValidate)
                 {
-                    ManageError(new Errors((long)-1, "Valeur invalide", Error.ErrorLevel.Semisevere, ToString()));
+                    ManageError(new Errors(-1, "Valeur invalide", Error.ErrorLevel.Semisevere, ToString()));
                     throw new System.Exception("Valeur Invalide");
                 }
-                m_dsConfig = (PipeSettings)value;
+                m_dsConfig = value;
                 // Store into log file
                 DoWriteEntryApp("Changement aux configurations du Serveur", EventLogEntryType.Information);
             }
@@ -382,7 +382,6 @@ namespace ZALNEZA.TELNORIA.Server
             ISymphoniaFactory objSymphonia;
             IPipelineProcessor objProcessor;
             MessageFactoryClass objFactory;
-            DataRow drPipeRow;
             ConfigDictionary.ConfigStruct configComponent;
             string version;
             bool blnProccessPipeline;
@@ -405,15 +404,13 @@ namespace ZALNEZA.TELNORIA.Server
                 catch
                 {
                     DoWriteEntryApp("Fichier PCF principal de configuration erroné", EventLogEntryType.Information);
-                    ManageError(new Errors((long)-1, "Fichier PCF principal de configuration erroné", Error.ErrorLevel.Semisevere, ToString()));
+                    ManageError(new Errors(-1, "Fichier PCF principal de configuration erroné", Error.ErrorLevel.Semisevere, ToString()));
                     return;
                 }
 
                 // Instancie les classes de traitement de message alias Pipeline
-                foreach (DataRow tempLoopVarDrPipeRow in ((DataSet)m_dsConfig).Tables[CE_CONFIGFILES].Rows)
+                foreach (DataRow drPipeRow in m_dsConfig.Tables[CE_CONFIGFILES].Rows)
                 {
-                    drPipeRow = tempLoopVarDrPipeRow;
-
                     if (m_blnTraceEnable)
                         DoWriteEntryCustom("Chargement de l'objet - " + drPipeRow[CE_COMPONENT], EventLogEntryType.Information);
 
@@ -443,14 +440,14 @@ namespace ZALNEZA.TELNORIA.Server
                         }
                         catch
                         {
-                            ManageError(new Errors((long)-1, "Impossible de creer l'instance IPipeline", Error.ErrorLevel.Semisevere, ToString()));
+                            ManageError(new Errors(-1, "Impossible de creer l'instance IPipeline", Error.ErrorLevel.Semisevere, ToString()));
                             return;
                         }
 
                         // Configure l'objet
                         if (!ReflectionHelper.HasInterface(objNewPipe.GetType(), CE_MANDATORYINTERFACE))
                         {
-                            ManageError(new Errors((long)-1, "Les objets du Pipeline doivent implementer IPipelineElement : Erreur " + objNewPipe, Error.ErrorLevel.Semisevere, ToString()));
+                            ManageError(new Errors(-1, "Les objets du Pipeline doivent implementer IPipelineElement : Erreur " + objNewPipe, Error.ErrorLevel.Semisevere, ToString()));
                             return;
                         }
 
@@ -489,7 +486,7 @@ namespace ZALNEZA.TELNORIA.Server
                             // initialisation.
                             if (!(objFactory.IsDefinitionLoaded() != 0))
                             {
-                                ManageError(new Errors((long)-1, "Invalid PCF File", Error.ErrorLevel.Semisevere, ToString()));
+                                ManageError(new Errors(-1, "Invalid PCF File", Error.ErrorLevel.Semisevere, ToString()));
                                 return;
                             }
                             m_FactoryInstances.Add(version, objFactory);
@@ -517,7 +514,7 @@ namespace ZALNEZA.TELNORIA.Server
                             }
                             catch (Exception ext)
                             {
-                                ManageError(new Errors((long)-1, "sss" + ext.Message, Error.ErrorLevel.Semisevere, ToString()));
+                                ManageError(new Errors(-1, "sss" + ext.Message, Error.ErrorLevel.Semisevere, ToString()));
                                 return;
                             }
                             if (m_blnTraceEnable)
@@ -528,7 +525,7 @@ namespace ZALNEZA.TELNORIA.Server
             }
             catch (Exception ext)
             {
-                ManageError(new Errors((long)-1, ext.Message, Error.ErrorLevel.Semisevere, ToString()));
+                ManageError(new Errors(-1, ext.Message, Error.ErrorLevel.Semisevere, ToString()));
             }
         }
 
@@ -550,7 +547,7 @@ namespace ZALNEZA.TELNORIA.Server
             catch
             {
                 // Start fails with it, so the server is not marked started.
-                ManageError(new Errors((long)-1, "Impossible d'ecoute", Error.ErrorLevel.Semisevere, ToString()));
+                ManageError(new Errors(-1, "Impossible d'ecoute", Error.ErrorLevel.Semisevere, ToString()));
                 throw;
             }
         }
@@ -674,7 +671,7 @@ namespace ZALNEZA.TELNORIA.Server
             }
             catch (Exception ex)
             {
-                ManageError(new Errors((long)-1, ex.Message, Error.ErrorLevel.Semisevere, ToString()));
+                ManageError(new Errors(-1, ex.Message, Error.ErrorLevel.Semisevere, ToString()));
             }
         }
         #endregion
@@ -701,7 +698,7 @@ namespace ZALNEZA.TELNORIA.Server
             }
             catch (Exception ex)
             {
-                ManageError(new Errors((long)-1, ex.Message, Error.ErrorLevel.Semisevere, ToString()));
+                ManageError(new Errors(-1, ex.Message, Error.ErrorLevel.Semisevere, ToString()));
             }
         }
         #endregion
@@ -894,7 +891,6 @@ namespace ZALNEZA.TELNORIA.Server
         public void NewMessage(string strMess, ref string strOutMessage)
         {
             MessageElementClass objMessage;
-            Exception ex;
 
             try
             {
@@ -907,16 +903,15 @@ namespace ZALNEZA.TELNORIA.Server
                     // If no definition Loaded
                     if (m_MainFactory.IsDefinitionLoaded() != 1)
                     {
-                        ManageError(new Errors((long)-1, "Definition non chargee pour l'objet " + ToString(), Error.ErrorLevel.Semisevere, ToString()), strMess, ref strOutMessage);
+                        ManageError(new Errors(-1, "Definition non chargee pour l'objet " + ToString(), Error.ErrorLevel.Semisevere, ToString()), strMess, ref strOutMessage);
                         return;
                     }
                     // parse the HL7 Message
                     objMessage = (MessageElementClass)m_MainFactory.Parse(strMess);
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
-                    ex = ex1;
-                    ManageError(new Errors((long)-1, "Erreur avec Symphonia " + ex.Message, Error.ErrorLevel.Semisevere, ToString()), strMess, ref strOutMessage);
+                    ManageError(new Errors(-1, "Erreur avec Symphonia " + ex.Message, Error.ErrorLevel.Semisevere, ToString()), strMess, ref strOutMessage);
                     return;
                 }
                 // Obtain Version
@@ -926,7 +921,7 @@ namespace ZALNEZA.TELNORIA.Server
                 }
                 catch
                 {
-                    ManageError(new Errors((long)-1, "Version du message mal formattee", Error.ErrorLevel.Semisevere, ToString()), strMess, ref strOutMessage);
+                    ManageError(new Errors(-1, "Version du message mal formattee", Error.ErrorLevel.Semisevere, ToString()), strMess, ref strOutMessage);
                     return;
                 }
                 // Only versions whose row was active and whose component implements
@@ -941,23 +936,21 @@ namespace ZALNEZA.TELNORIA.Server
                     {
                         m_PipeInstances[version].ExecPipeline(ref strMess, ref strOutMessage);
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        ex = ex2;
-                        ManageError(new Errors((long)-1, ex.Message, Error.ErrorLevel.Semisevere, ToString()), strMess, ref strOutMessage);
+                        ManageError(new Errors(-1, ex.Message, Error.ErrorLevel.Semisevere, ToString()), strMess, ref strOutMessage);
                         return;
                     }
                 }
                 else
                 {
-                    ManageError(new Errors((long)-1, "Version de message non geree : " + version, Error.ErrorLevel.Semisevere, ToString()), strMess, ref strOutMessage);
+                    ManageError(new Errors(-1, "Version de message non geree : " + version, Error.ErrorLevel.Semisevere, ToString()), strMess, ref strOutMessage);
                     return;
                 }
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                ex = ex3;
-                ManageError(new Errors((long)-1, ex.Message, Error.ErrorLevel.Semisevere, ToString()), strMess, ref strOutMessage);
+                ManageError(new Errors(-1, ex.Message, Error.ErrorLevel.Semisevere, ToString()), strMess, ref strOutMessage);
             }
         }
         #endregion
